@@ -1,0 +1,9 @@
+namespace Structs
+{
+  public struct Point3D
+  {
+    public float x;
+    public float y;
+    public float z;
+  }
+}
