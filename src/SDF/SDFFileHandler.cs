@@ -268,6 +268,9 @@ namespace SDF
               zValues.Add(value * zResolutionmeters * METER_TO_MICRON);
           }
         }
+
+        if (zValues.Count < ((long)columns * rows)) // The '*' end marker and blank lines are no values
+          return false;
       }
       catch (Exception e)
       {
