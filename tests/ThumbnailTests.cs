@@ -45,8 +45,8 @@ public class ThumbnailTests
     private static void AssertProfile(Bitmap bmp)
     {
         Assert.Equal(0, bmp.GetPixel(0, 0).A);
-        var line = from x in Enumerable.Range(0, 64) from y in Enumerable.Range(0, 64)
-                   let c = bmp.GetPixel(x, y) where c.A > 0 select c;
+        var line = (from x in Enumerable.Range(0, 64) from y in Enumerable.Range(0, 64)
+                   let c = bmp.GetPixel(x, y) where c.A > 0 select c).ToList();
         Assert.True(line.Count() > 64);
         Assert.All(line, c => Assert.True(c.R == 0 && c.G == 0 && c.B > 200));
     }
