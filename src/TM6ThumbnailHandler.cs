@@ -278,8 +278,9 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
             // The midpoint of the height span is placed on the vertical centre line.
             float avgZ = (minZ + maxZ) / 2.0f;
             // This is pixels per height unit, not a range. Example: width 256 and a span of 2 give
-            // 256 / 4 / 2 = 32 px per unit, so the whole span covers 64 px.
-            float rangeZ = width / 4f / (maxZ - minZ);
+            // 256 / 4 / 2 = 32 px per unit, so the whole span covers 64 px. A flat profile has no
+            // span; it falls back to 1 so the line stays finite on the centre line.
+            float rangeZ = (maxZ == minZ) ? 1.0f : width / 4f / (maxZ - minZ);
 
             previewLines.Add($"{columns} points");
             previewLines.Add($"X: {FormatPrefix(lengthX)}");
@@ -288,8 +289,8 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
 
             // Draw the profile as a line plot
             PointF[] points = new PointF[columns];
-            // Points for bad samples are left at their default (0, 0) in the array that is passed
-            // to DrawLines.
+            // Bad samples get no point, so the line joins the samples on either side of a gap.
+            int count = 0;
             int yCenter = (int)width / 2;
             for (int i = 0; i < columns; i++)
             {
@@ -297,16 +298,22 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                 {
                     // Columns are spread from pixel 0 to width - 1. Example: 5 columns, width 256,
                     // i = 4 gives 4 / 4 * 255 = 255.
-                    points[i].X = i / (float)(columns - 1) * (width - 1);
+                    points[count].X = i / (float)(columns - 1) * (width - 1);
                     // Screen Y grows downward, so higher values are subtracted to plot them above
                     // the centre.
-                    points[i].Y = yCenter - ((zValues[i] - avgZ) * rangeZ);
+                    points[count].Y = yCenter - ((zValues[i] - avgZ) * rangeZ);
+                    count++;
                 }
             }
+            Array.Resize(ref points, count);
 
             // Draw the profile
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            g.DrawLines(new Pen(Color.Blue), points);
+            if (count > 1)
+            {
+                using (Pen pen = new Pen(Color.Blue))
+                    g.DrawLines(pen, points);
+            }
         }
 
         return bmp;
@@ -394,12 +401,12 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                 for (int i = 0; i < rows; i += skippingY)
                 {
                     // Convert row index to pixel position
-                    int cellY = (int)((i / (float)(rows - 1) * sizeY) + offY);
+                    int cellY = (int)((i / (float)Math.Max(rows - 1, 1) * sizeY) + offY);
 
                     for (int j = 0; j < columns; j += skippingX)
                     {
                         // Convert column index to pixel position
-                        int cellX = (int)((j / (float)(columns - 1) * sizeX) + offX);
+                        int cellX = (int)((j / (float)Math.Max(columns - 1, 1) * sizeX) + offX);
                         // Row-major layout means row i starts at i * columns.
                         int valueIndex = i * columns + j;
                         float value = zValues[valueIndex];

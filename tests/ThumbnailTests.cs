@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using SharpShell.Helpers;
 using Xunit;
@@ -49,6 +51,13 @@ public class ThumbnailTests
                    let c = bmp.GetPixel(x, y) where c.A > 0 select c).ToList();
         Assert.True(line.Count() > 64);
         Assert.All(line, c => Assert.True(c.R == 0 && c.G == 0 && c.B > 200));
+    }
+
+    private static void AssertPointCloud(Bitmap bmp)
+    {
+        Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(0, 0).ToArgb());
+        Assert.Equal(Color.FromArgb(255, 240, 240).ToArgb(), bmp.GetPixel(32, 16).ToArgb());
+        Assert.Equal(0, bmp.GetPixel(10, 50).A);
     }
 
     private static byte[] Write(Action<BinaryWriter> write)
@@ -226,6 +235,9 @@ public class ThumbnailTests
     public void ProIsDrawnAsProfile()
     {
         AssertProfile(Thumbnail("profile.pro", Sur("DIGITAL SURF", 32, 5, 1, Row, objectType: 1)));
+        AssertProfile(Thumbnail("gap.pro", Sur("DIGITAL SURF", 32, 5, 1, new double[] { 0, 1, -1002, 2, 4 }, objectType: 1)));
+        Bitmap flat = Thumbnail("flat.pro", Sur("DIGITAL SURF", 32, 5, 1, new double[] { 3, 3, 3, 3, 3 }, objectType: 1));
+        Assert.All(Enumerable.Range(0, 64), x => Assert.Equal(Color.Blue.ToArgb(), flat.GetPixel(x, 32).ToArgb()));
     }
 
     [Theory]
@@ -236,10 +248,27 @@ public class ThumbnailTests
     [InlineData("cloud.csv", "CaptureUI CSV\nx,y,z\n0,0,0\n4,4,1\n2,1,4\n")]
     public void PointListIsDrawnAsPointCloudColouredByZ(string name, string text)
     {
-        Bitmap bmp = Thumbnail(name, text);
-        Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(0, 0).ToArgb());
-        Assert.Equal(Color.FromArgb(255, 240, 240).ToArgb(), bmp.GetPixel(32, 16).ToArgb());
-        Assert.Equal(0, bmp.GetPixel(10, 50).A);
+        AssertPointCloud(Thumbnail(name, text));
+    }
+
+    [Fact]
+    public void DotDecimalsAreReadAlikeOnACommaDecimalMachine()
+    {
+        byte[] tmd = Tmd("Binary TrueMap Data File v1.0", false, 3, 3, GridWithBadSample);
+        string sdf = SdfAscii(3, 3, GridWithBadSample).Replace("*\n0\n", "*\n4.5\n");
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            AssertHeightMap(Thumbnail("surface.tmd", tmd), true);
+            AssertHeightMap(Thumbnail("surface.sdf", sdf), true);
+            AssertPointCloud(Thumbnail("cloud.xyz", "0 0 0\n4 4 1\n2.0 1.0 4\n"));
+            AssertPointCloud(Thumbnail("cloud.csv", "CaptureUI CSV\nx,y,z\n0,0,0\n4,4,1\n2.0,1.0,4\n"));
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     [Theory]

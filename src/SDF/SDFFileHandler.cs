@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Drawing;
 
@@ -121,6 +122,7 @@ namespace SDF
             // Bit
             // Simple Z Data Format (CheckType = SDF_BIT_BINARY = 102)
             // 1 bit per pixel “1” : material “0” : void
+            return false;
           }
 
           return true;
@@ -170,21 +172,21 @@ namespace SDF
             int l = line.IndexOf(' ');
             line = line.Substring(l + 1);
             line = line.Trim();
-            xResolutionmeters = float.Parse(line);
+            xResolutionmeters = float.Parse(line, CultureInfo.InvariantCulture);
           }
           else if (line.Contains("yscale"))
           {
             int l = line.IndexOf(' ');
             line = line.Substring(l + 1);
             line = line.Trim();
-            yResolutionmeters = float.Parse(line);
+            yResolutionmeters = float.Parse(line, CultureInfo.InvariantCulture);
           }
           else if (line.Contains("zscale"))
           {
             int l = line.IndexOf(' ');
             line = line.Substring(l + 1);
             line = line.Trim();
-            zResolutionmeters = float.Parse(line);
+            zResolutionmeters = float.Parse(line, CultureInfo.InvariantCulture);
           }
           else if (line.Contains("zresolution"))
           {
@@ -260,7 +262,7 @@ namespace SDF
             continue;
 
           float value;
-          if (float.TryParse(line, out value))
+          if (float.TryParse(line, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
           {
             if (value == BAD_SAMPLE)
               zValues.Add(BAD_SAMPLE);

@@ -166,10 +166,15 @@ namespace SUR
 
             numSubfiles = 1;
 
-            byte[] zippedData = reader.ReadBytes((int)tocDatas[0].zipped_data_length);
-
             long neededBytes = Math.Max(0L, (long)numPoints) * (dataType == 16 ? 2L : 4L);
-            byte[] deflated = Decompress(zippedData, neededBytes);
+            MemoryStream deflatedStream = new MemoryStream();
+            foreach (var tocData in tocDatas)
+            {
+              byte[] zippedData = reader.ReadBytes((int)tocData.zipped_data_length);
+              byte[] block = Decompress(zippedData, neededBytes - deflatedStream.Length);
+              deflatedStream.Write(block, 0, block.Length);
+            }
+            byte[] deflated = deflatedStream.ToArray();
 
             if (dataType == 16)
             {

@@ -1,6 +1,7 @@
 using SharpShell.Helpers;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace TMD
@@ -32,10 +33,10 @@ namespace TMD
           if (headerString.Contains(versionStr))
           {
             string vString = headerString.Substring(versionStr.Length, 5);
-            vString.Replace('\r', ' ');
-            vString.Replace('\n', ' ');
+            vString = vString.Replace('\r', ' ');
+            vString = vString.Replace('\n', ' ');
 
-            version = Double.Parse(vString);
+            version = Double.Parse(vString, CultureInfo.InvariantCulture);
           }
 
           return ParseBinaryFile(reader, ref previewLines, version, ref columns, ref rows, ref lengthX, ref lengthY, ref zValues);

@@ -1,6 +1,7 @@
 using Structs;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 namespace XYZ
 {
@@ -59,7 +60,10 @@ namespace XYZ
             }
 
             string[] data = line.Split(divider);
-            if (data.Length >= 3 && Single.TryParse(data[0], out float x) && Single.TryParse(data[1], out float y) && Single.TryParse(data[2], out float z))
+            // Dot decimals are read whatever the machine's culture; other numbers as the culture writes them
+            if (data.Length >= 3 && (Single.TryParse(data[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) || Single.TryParse(data[0], out x))
+              && (Single.TryParse(data[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) || Single.TryParse(data[1], out y))
+              && (Single.TryParse(data[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z) || Single.TryParse(data[2], out z)))
             {
               Structs.Point3D point;
               point.x = x;
