@@ -67,8 +67,8 @@ namespace SUR
           if (format != 0)
             return false;
 
-          UInt16 lines = BitConverter.ToUInt16(header, 14);
-          if (lines < 1)
+          UInt16 numObjects = BitConverter.ToUInt16(header, 14);
+          if (numObjects < 1)
             return false;
 
           Int16 objType = BitConverter.ToInt16(header, 16);
@@ -78,77 +78,77 @@ namespace SUR
 
           Int16 privateLength = BitConverter.ToInt16(header, 86);
           Int16 dataType = BitConverter.ToInt16(header, 98);
-          Int32 badPixVal = BitConverter.ToInt32(header, 100);
-          Int32 numObjects = BitConverter.ToInt32(header, 104);
+          Int32 zMin = BitConverter.ToInt32(header, 100);
+          Int32 zMax = BitConverter.ToInt32(header, 104);
           Int32 numCols = BitConverter.ToInt32(header, 108);
           Int32 numRows = BitConverter.ToInt32(header, 112);
           Int32 numPoints = BitConverter.ToInt32(header, 116);
           float xSpacing = BitConverter.ToSingle(header, 120);
           float ySpacing = BitConverter.ToSingle(header, 124);
           float zSpacing = BitConverter.ToSingle(header, 128);
-          string xUnit = Encoding.Default.GetString(header, 132, 16);
-          string yUnit = Encoding.Default.GetString(header, 148, 16);
-          string zUnit = Encoding.Default.GetString(header, 164, 16);
-          string xUnitBottom = Encoding.Default.GetString(header, 180, 16);
-          string yUnitBottom = Encoding.Default.GetString(header, 196, 16);
-          string zUnitBottom = Encoding.Default.GetString(header, 212, 16);
-          string xAxisLabel = Encoding.Default.GetString(header, 228, 16);
-          string yAxisLabel = Encoding.Default.GetString(header, 244, 16);
-          string zAxisLabel = Encoding.Default.GetString(header, 260, 16);
-          float xOffset = BitConverter.ToSingle(header, 276);
-          float yOffset = BitConverter.ToSingle(header, 280);
-          float zOffset = BitConverter.ToSingle(header, 284);
-          UInt32 commentSize = BitConverter.ToUInt32(header, 324);
-          Int16 privateSize = BitConverter.ToInt16(header, 334);
-          Int16 clientSize = BitConverter.ToInt16(header, 336);
+          string xAxisName = Encoding.Default.GetString(header, 132, 16);
+          string yAxisName = Encoding.Default.GetString(header, 148, 16);
+          string zAxisName = Encoding.Default.GetString(header, 164, 16);
+          string xStepUnit = Encoding.Default.GetString(header, 180, 16);
+          string yStepUnit = Encoding.Default.GetString(header, 196, 16);
+          string zStepUnit = Encoding.Default.GetString(header, 212, 16);
+          string xLengthUnit = Encoding.Default.GetString(header, 228, 16);
+          string yLengthUnit = Encoding.Default.GetString(header, 244, 16);
+          string zLengthUnit = Encoding.Default.GetString(header, 260, 16);
+          float xUnitRatio = BitConverter.ToSingle(header, 276);
+          float yUnitRatio = BitConverter.ToSingle(header, 280);
+          float zUnitRatio = BitConverter.ToSingle(header, 284);
+          UInt32 compressedDataSize = BitConverter.ToUInt32(header, 324);
+          Int16 commentSize = BitConverter.ToInt16(header, 334);
+          Int16 privateSize = BitConverter.ToInt16(header, 336);
 
-          xAxisLabel = xAxisLabel.Trim();
-          yAxisLabel = yAxisLabel.Trim();
-          zAxisLabel = zAxisLabel.Trim();
+          xLengthUnit = xLengthUnit.Trim();
+          yLengthUnit = yLengthUnit.Trim();
+          zLengthUnit = zLengthUnit.Trim();
 
           float xScale = 1;
-          if (xAxisLabel == "mm")
+          if (xLengthUnit == "mm")
             xScale = 1000;
-          else if (xAxisLabel == "um" || xAxisLabel == "µm" || xAxisLabel == "æm")
+          else if (xLengthUnit == "um" || xLengthUnit == "µm" || xLengthUnit == "æm")
             xScale = 1;
-          else if (xAxisLabel == "nm")
+          else if (xLengthUnit == "nm")
             xScale = 1e-3f;
-          else if (xAxisLabel == "pm")
+          else if (xLengthUnit == "pm")
             xScale = 1e-6f;
 
-          xScale *= (xSpacing / xOffset);
+          xScale *= (xSpacing / xUnitRatio);
 
           float yScale = 1;
-          if (yAxisLabel == "mm")
+          if (yLengthUnit == "mm")
             yScale = 1000;
-          else if (yAxisLabel == "um" || yAxisLabel == "µm" || yAxisLabel == "æm")
+          else if (yLengthUnit == "um" || yLengthUnit == "µm" || yLengthUnit == "æm")
             yScale = 1;
-          else if (yAxisLabel == "nm")
+          else if (yLengthUnit == "nm")
             yScale = 1e-3f;
-          else if (yAxisLabel == "pm")
+          else if (yLengthUnit == "pm")
             yScale = 1e-6f;
 
-          yScale *= (ySpacing / yOffset);
+          yScale *= (ySpacing / yUnitRatio);
 
 
-          float ZScale = 1;
-          if (zAxisLabel == "mm")
-            ZScale = 1000;
-          else if (zAxisLabel == "um" || zAxisLabel == "µm" || zAxisLabel == "æm")
-            ZScale = 1;
-          else if (zAxisLabel == "nm")
-            ZScale = 1e-3f;
-          else if (zAxisLabel == "pm")
-            ZScale = 1e-6f;
+          float zScale = 1;
+          if (zLengthUnit == "mm")
+            zScale = 1000;
+          else if (zLengthUnit == "um" || zLengthUnit == "µm" || zLengthUnit == "æm")
+            zScale = 1;
+          else if (zLengthUnit == "nm")
+            zScale = 1e-3f;
+          else if (zLengthUnit == "pm")
+            zScale = 1e-6f;
 
-          ZScale *= (zSpacing / zOffset);
+          zScale *= (zSpacing / zUnitRatio);
 
           lengthX = (numCols - 1) * xScale;
           lengthY = (numRows - 1) * yScale;
           columns = numCols;
           rows = numRows;
 
-          reader.BaseStream.Position = (512 + privateSize + clientSize);
+          reader.BaseStream.Position = (512 + commentSize + privateSize);
 
           if (compressed == true)
           {
@@ -181,7 +181,7 @@ namespace SUR
               for (int i = 0; i < numPoints; i++)
               {
                 Int16 val = BitConverter.ToInt16(deflated, i * 2);
-                zValues.Add(val == (badPixVal - 2) ? BAD_SAMPLE : val * ZScale);
+                zValues.Add(val == (zMin - 2) ? BAD_SAMPLE : val * zScale);
               }
             }
             else
@@ -189,7 +189,7 @@ namespace SUR
               for (int i = 0; i < numPoints; i++)
               {
                 Int32 val = BitConverter.ToInt32(deflated, i * 4);
-                zValues.Add(val == (badPixVal - 2) ? BAD_SAMPLE : val * ZScale);
+                zValues.Add(val == (zMin - 2) ? BAD_SAMPLE : val * zScale);
               }
             }
           }
@@ -200,7 +200,7 @@ namespace SUR
               for (int i = 0; i < numPoints; i++)
               {
                 Int16 val = (Int16)reader.ReadInt16();
-                zValues.Add(val == (badPixVal - 2) ? BAD_SAMPLE : val * ZScale);
+                zValues.Add(val == (zMin - 2) ? BAD_SAMPLE : val * zScale);
               }
             }
             else
@@ -208,7 +208,7 @@ namespace SUR
               for (int i = 0; i < numPoints; i++)
               {
                 Int32 val = (Int32)reader.ReadInt32();
-                zValues.Add(val == (badPixVal - 2) ? BAD_SAMPLE : val * ZScale);
+                zValues.Add(val == (zMin - 2) ? BAD_SAMPLE : val * zScale);
               }
             }
           }
