@@ -40,20 +40,20 @@ namespace SDF
           if (header[0] != 'b') // Not an SDF file
             return false;
 
-          br.ReadBytes(10); // Size
-          br.ReadBytes(12); // SampleSpacingX, SampleSpacingY, SampleSpacingZ
-          br.ReadBytes(12); // SampleOffsetX, SampleOffsetY, SampleSpacingZ
+          br.ReadBytes(10); // ManufacID
+          br.ReadBytes(12); // CreateDate
+          br.ReadBytes(12); // ModDate
           ushort numPoints = br.ReadUInt16();
           previewLines.Add("numPoints = " + numPoints.ToString());
           ushort numProfiles = br.ReadUInt16();
           previewLines.Add("numProfiles = " + numProfiles.ToString());
           double XResolutionmeters = br.ReadDouble();
           double YResolutionmeters = br.ReadDouble();
-          br.ReadDouble(); // MaxRange
-          br.ReadDouble(); // Scaling
-          br.ReadByte(); // Process
+          br.ReadDouble(); // Zscale
+          br.ReadDouble(); // Zresolution
+          br.ReadByte(); // Compression
           byte ZDataFormat = br.ReadByte();
-          br.ReadByte(); // ZDataType
+          br.ReadByte(); // CheckType
 
           columns = numPoints;
           rows = numProfiles;
