@@ -141,15 +141,11 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
     {
         // The bitmap is always square. The drawing area inside it is letterboxed to keep the
         // data's aspect ratio.
-        Size size = new Size((int)width, (int)width);
-        Bitmap bmp = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
+        Bitmap bmp = new Bitmap((int)width, (int)width, PixelFormat.Format32bppArgb);
 
         // Draw the image using GDI+.
         using (Graphics g = Graphics.FromImage(bmp))
         {
-            // Margin of 2.5% of the bitmap width.
-            float margin = width * 0.025f;
-
             // Fill the background.
             System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(Color.FromArgb(0, Color.White));
             Rectangle rect = new Rectangle(0, 0, (int)width, (int)width);
@@ -174,7 +170,6 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                 maxZ = Math.Max(maxZ, point.z);
             }
 
-            int rows = points.Count;
             float rangeX = maxX - minX;
             float rangeY = maxY - minY;
             float rangeZ = maxZ - minZ;
@@ -190,7 +185,7 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
 
             // With no points the bounds keep their MaxValue/MinValue start values, so drawing
             // happens only when at least one point exists.
-            if (rows > 0)
+            if (points.Count > 0)
             {
                 uint sizeX, sizeY;
                 uint offX = 0;
@@ -203,12 +198,12 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                 if (ratio > 1.0)
                 {
                     sizeX = width;
-                    sizeY = (uint)((float)width / ratio);
+                    sizeY = (uint)(width / ratio);
                     offY = (sizeX - sizeY) / 2;
                 }
                 else
                 {
-                    sizeX = (uint)((float)width * ratio);
+                    sizeX = (uint)(width * ratio);
                     sizeY = width;
                     offX = (sizeY - sizeX) / 2;
                 }
@@ -246,15 +241,11 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
             return null;
         }
 
-        Size size = new Size((int)width, (int)width);
-        Bitmap bmp = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
+        Bitmap bmp = new Bitmap((int)width, (int)width, PixelFormat.Format32bppArgb);
 
         // Draw the image using GDI+.
         using (Graphics g = Graphics.FromImage(bmp))
         {
-            // Margin of 2.5% of the bitmap width.
-            float margin = width * 0.025f;
-
             // Fill the background.
             System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(Color.FromArgb(0, Color.White));
             Rectangle rect = new Rectangle(0, 0, (int)width, (int)width);
@@ -277,15 +268,14 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
 
             // The midpoint of the height span is placed on the vertical centre line.
             float avgZ = (minZ + maxZ) / 2.0f;
-            // This is pixels per height unit, not a range. Example: width 256 and a span of 2 give
+            // Pixels per height unit. Example: width 256 and a span of 2 give
             // 256 / 4 / 2 = 32 px per unit, so the whole span covers 64 px. A flat profile has no
             // span; it falls back to 1 so the line stays finite on the centre line.
-            float rangeZ = (maxZ == minZ) ? 1.0f : width / 4f / (maxZ - minZ);
+            float scaleZ = (maxZ == minZ) ? 1.0f : width / 4f / (maxZ - minZ);
 
             previewLines.Add($"{columns} points");
             previewLines.Add($"X: {FormatPrefix(lengthX)}");
-            var rangeZ_value = maxZ - minZ;
-            previewLines.Add($"Z: {FormatPrefix(rangeZ_value)}");
+            previewLines.Add($"Z: {FormatPrefix(maxZ - minZ)}");
 
             // Draw the profile as a line plot
             PointF[] points = new PointF[columns];
@@ -301,7 +291,7 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                     points[count].X = i / (float)(columns - 1) * (width - 1);
                     // Screen Y grows downward, so higher values are subtracted to plot them above
                     // the centre.
-                    points[count].Y = yCenter - ((zValues[i] - avgZ) * rangeZ);
+                    points[count].Y = yCenter - ((zValues[i] - avgZ) * scaleZ);
                     count++;
                 }
             }
@@ -327,15 +317,11 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
     private Bitmap CreateThumbnailHeightMapImage(List<string> previewLines, List<float> zValues,
         uint width, float lengthX, float lengthY, int columns, int rows)
     {
-        Size size = new Size((int)width, (int)width);
-        Bitmap bmp = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
+        Bitmap bmp = new Bitmap((int)width, (int)width, PixelFormat.Format32bppArgb);
 
         // Draw the image using GDI+.
         using (Graphics g = Graphics.FromImage(bmp))
         {
-            // Margin of 2.5% of the bitmap width.
-            float margin = width * 0.025f;
-
             // Fill the background.
             System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(Color.FromArgb(0, Color.White));
             Rectangle rect = new Rectangle(0, 0, (int)width, (int)width);
@@ -377,19 +363,19 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                 if (ratio > 1.0)
                 {
                     sizeX = width;
-                    sizeY = (uint)((float)width / ratio);
+                    sizeY = (uint)(width / ratio);
                     offY = (sizeX - sizeY) / 2;
                 }
                 else
                 {
-                    sizeX = (uint)((float)width * ratio);
+                    sizeX = (uint)(width * ratio);
                     sizeY = width;
                     offX = (sizeY - sizeX) / 2;
                 }
 
                 // Size of a single painted cell
-                uint increaseWidth = Math.Max((uint)((float)sizeX / ((float)columns)) + 1, 1);
-                uint increaseHeight = Math.Max((uint)((float)sizeY / ((float)rows)) + 1, 1);
+                uint cellWidth = Math.Max((uint)(sizeX / (float)columns) + 1, 1);
+                uint cellHeight = Math.Max((uint)(sizeY / (float)rows) + 1, 1);
 
                 // Calculate skipping pixels for better performance on huge files
                 int skippingX = Math.Max((int)(columns / (float)sizeX), 1);
@@ -423,7 +409,7 @@ public class TM6ThumbnailHandler : SharpThumbnailHandler
                         }
 
                         // Fill current rectangle
-                        g.FillRectangle(cellBrush, cellX, cellY, increaseWidth, increaseHeight);
+                        g.FillRectangle(cellBrush, cellX, cellY, cellWidth, cellHeight);
                     }
                 }
 
