@@ -66,7 +66,7 @@ namespace SDF
             for (int i = 0; i < numPts; i++)
             {
               byte val = br.ReadByte();
-              zValues.Add((float)val);
+              zValues.Add(val);
             }
           }
           else if (ZDataFormat == 1) //  unsigned short 16 bits unsigned integer
@@ -74,7 +74,7 @@ namespace SDF
             for (int i = 0; i < numPts; i++)
             {
               UInt16 val = br.ReadUInt16();
-              zValues.Add((float)val);
+              zValues.Add(val);
             }
           }
           else if (ZDataFormat == 3) //  float 32 bits single-precision float
@@ -90,7 +90,7 @@ namespace SDF
             for (int i = 0; i < numPts; i++)
             {
               SByte val = (SByte)br.ReadByte();
-              zValues.Add((float)val);
+              zValues.Add(val);
             }
           }
           else if (ZDataFormat == 5) //  short 16 bits signed integer
@@ -98,7 +98,7 @@ namespace SDF
             for (int i = 0; i < numPts; i++)
             {
               Int16 val = br.ReadInt16();
-              zValues.Add((float)val);
+              zValues.Add(val);
             }
           }
           else if (ZDataFormat == 6) //  long 32 bits signed integer
@@ -106,7 +106,7 @@ namespace SDF
             for (int i = 0; i < numPts; i++)
             {
               Int32 val = br.ReadInt32();
-              zValues.Add((float)val);
+              zValues.Add(val);
             }
           }
           else if (ZDataFormat == 7) //  double 64 bits double-precision float
@@ -253,8 +253,7 @@ namespace SDF
 
         foreach (var line2 in strData)
         {
-          line = String.Copy(line2);
-          line = line.Replace('\r', ' ');
+          line = line2.Replace('\r', ' ');
           line = line.Replace('\n', ' ');
           line = line.Trim();
 

@@ -150,7 +150,7 @@ namespace SUR
 
           reader.BaseStream.Position = (512 + commentSize + privateSize);
 
-          if (compressed == true)
+          if (compressed)
           {
             UInt32 numSubfiles = reader.ReadUInt32();
 
@@ -164,9 +164,7 @@ namespace SUR
               tocDatas.Add(tocData);
             }
 
-            numSubfiles = 1;
-
-            long neededBytes = Math.Max(0L, (long)numPoints) * (dataType == 16 ? 2L : 4L);
+            long neededBytes = Math.Max(0L, numPoints) * (dataType == 16 ? 2L : 4L);
             MemoryStream deflatedStream = new MemoryStream();
             foreach (var tocData in tocDatas)
             {
@@ -199,7 +197,7 @@ namespace SUR
             {
               for (int i = 0; i < numPoints; i++)
               {
-                Int16 val = (Int16)reader.ReadInt16();
+                Int16 val = reader.ReadInt16();
                 zValues.Add(val == (zMin - 2) ? BAD_SAMPLE : val * zScale);
               }
             }
@@ -207,7 +205,7 @@ namespace SUR
             {
               for (int i = 0; i < numPoints; i++)
               {
-                Int32 val = (Int32)reader.ReadInt32();
+                Int32 val = reader.ReadInt32();
                 zValues.Add(val == (zMin - 2) ? BAD_SAMPLE : val * zScale);
               }
             }

@@ -9,7 +9,7 @@ namespace TMD
   class TMDFileHandler
   {
     const float MM_TO_MICRON = 1000.0f;
-    const float BAD_SAMPLE = (float)-1e10f;
+    const float BAD_SAMPLE = -1e10f;
 
     public static bool ParseFile(ComStream stream, ref List<string> previewLines, ref List<float> zValues, ref float lengthX, ref float lengthY, ref int columns, ref int rows)
     {
